@@ -301,15 +301,13 @@ namespace DorneRia
                 //Log file creation if it doesn't exist
                 if (!System.IO.File.Exists(logFilePath))
                 {
-                    // A new file gets the header and this entry unmarked; failures are marked and
-                    // collected in errorMessages only when appending.
+                    // A new file gets the header; the entry is then appended, marked and collected
+                    // like any other.
                     using (StreamWriter sw = System.IO.File.CreateText(logFilePath))
                     {
                         sw.WriteLine(DateTime.Now + @" - Log started");
-                        sw.WriteLine(DateTime.Now + @" - " + eventStr + @": " + messageStr);
                     }
                 }
-                else
                 {
                     using (StreamWriter sw = System.IO.File.AppendText(logFilePath))
                     {
