@@ -339,7 +339,7 @@ namespace DorneRia
                 }
                 returnMessage = returnMessage + eventStr + @": " + messageStr + @" | ";
 
-                if (messageStr.Length > 3980) messageStr = messageStr.Substring(0, 3980);
+                if (returnMessage.Length > 3980) returnMessage = returnMessage.Substring(0, 3980);
             }
 
             // Result only ever changes from true to false, so one failure fails the whole run.
