@@ -308,18 +308,16 @@ namespace DorneRia
                         sw.WriteLine(DateTime.Now + @" - Log started");
                     }
                 }
+                using (StreamWriter sw = System.IO.File.AppendText(logFilePath))
                 {
-                    using (StreamWriter sw = System.IO.File.AppendText(logFilePath))
+                    if (success)
                     {
-                        if (success)
-                        {
-                            sw.WriteLine(DateTime.Now + @" - " + eventStr + @": " + messageStr);
-                        }
-                        else
-                        {
-                            sw.WriteLine(DateTime.Now + @" - " + eventStr + @": " + @"***FAILED*** " + messageStr);
-                            errorMessages = errorMessages + Environment.NewLine + "-------------------------------------" + DateTime.Now + @" - " + eventStr + @": " + @"***FAILED*** " + messageStr;
-                        }
+                        sw.WriteLine(DateTime.Now + @" - " + eventStr + @": " + messageStr);
+                    }
+                    else
+                    {
+                        sw.WriteLine(DateTime.Now + @" - " + eventStr + @": " + @"***FAILED*** " + messageStr);
+                        errorMessages = errorMessages + Environment.NewLine + "-------------------------------------" + DateTime.Now + @" - " + eventStr + @": " + @"***FAILED*** " + messageStr;
                     }
                 }
             }

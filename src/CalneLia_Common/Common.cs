@@ -120,8 +120,9 @@ namespace CalneLia_Common
 
         public static Tuple<string, LoggingObjCollection> checkVersion(string version, XDocument config, bool qa)
         {
-            var release = Release(config, qa ? "QA" : "Live");
-            string type = qa ? "QA" : "Live", releaseVersion = (string)release.Attribute("Version");
+            string type = qa ? "QA" : "Live";
+            var release = Release(config, type);
+            string releaseVersion = (string)release.Attribute("Version");
             if (releaseVersion == null) return Tuple.Create("", new LoggingObjCollection().Log("Version", "No " + type + " release in the config", false));
             if (releaseVersion != version) return Tuple.Create("", new LoggingObjCollection().Log("Version", type + " release is " + releaseVersion + ", this is " + version + ": update skipped", true, true));
             return Tuple.Create((string)release.Attribute("Type"), new LoggingObjCollection().Log("Version", type + " release " + version, true, true));
