@@ -1,13 +1,9 @@
 using System;
-using System.Data.SqlClient;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using System.Threading;
 using System.IO;
-using Microsoft.Win32;
-using System.Security.Principal;
-using System.Security.Cryptography.X509Certificates;
 using static CalneLia_Common.Common;
 
 namespace DorneRia
@@ -263,7 +259,7 @@ namespace DorneRia
                     LoggingCol(myWebReturn.Item2);
 
                     retryAttempts--;
-                    if (didWebServiceUpdate == false) System.Threading.Thread.Sleep(30000);
+                    if (didWebServiceUpdate == false) Thread.Sleep(30000);
                 }
 
                 Logging("COMPLETE!", "Overall result = " + Result.ToString().Replace(@"True", @"SUCCESS").Replace(@"False", @"FAILED check log"), true, false);
@@ -299,16 +295,16 @@ namespace DorneRia
                 string logFilePath = Application.StartupPath + @"\CalneLia.log";
 
                 //Log file creation if it doesn't exist
-                if (!System.IO.File.Exists(logFilePath))
+                if (!File.Exists(logFilePath))
                 {
                     // A new file gets the header; the entry is then appended, marked and collected
                     // like any other.
-                    using (StreamWriter sw = System.IO.File.CreateText(logFilePath))
+                    using (StreamWriter sw = File.CreateText(logFilePath))
                     {
                         sw.WriteLine(DateTime.Now + @" - Log started");
                     }
                 }
-                using (StreamWriter sw = System.IO.File.AppendText(logFilePath))
+                using (StreamWriter sw = File.AppendText(logFilePath))
                 {
                     if (success)
                     {
