@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using System.Threading;
@@ -348,14 +347,9 @@ namespace DorneRia
         /// </summary>
         private void LoggingCol(LoggingObjCollection loggingCol)
         {
-            foreach (LoggingObj obj in loggingCol.ToList())
+            foreach (LoggingObj obj in loggingCol)
             {
-                string localeventStr = obj.EventStr;
-                string localmessageStr = obj.MessageStr;
-                bool localsuccess = obj.Success;
-                bool localreturnToDash = obj.ReturnToDash;
-
-                Logging(localeventStr, localmessageStr, localsuccess, localreturnToDash);
+                Logging(obj.EventStr, obj.MessageStr, obj.Success, obj.ReturnToDash);
                 this.Refresh();
             }
         }
