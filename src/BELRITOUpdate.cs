@@ -87,9 +87,9 @@ namespace DorneRia
 
             // Each helper returns its value paired with log entries; the value is kept and the
             // entries are logged whatever their outcome.
-            var NatCodeResult = getNatCode();
-            NatCode = NatCodeResult.Item1;
-            LoggingCol(NatCodeResult.Item2);
+            var natCodeResult = getNatCode();
+            NatCode = natCodeResult.Item1;
+            LoggingCol(natCodeResult.Item2);
 
             var clinSysIDResult = getClinSysID();
             ClinSysID = clinSysIDResult.Item1;
@@ -168,9 +168,9 @@ namespace DorneRia
 
                         LoggingCol(executeSQLwithResult(connectionString, SQL_IM1_GetSourceConfigValues_RUNINHOUR(), "SQL_Check_RUNINHOUR"));
 
-                        var DirresultString = executeSQLwithResultSetSourceConfigDirValue(connectionString, SQL_IM1_GetSourceConfigValue_DIRECTORY(), "SQL_Check_DIRECTORY");
-                        SourceConfigDirValue = DirresultString.Item1;
-                        LoggingCol(DirresultString.Item2);
+                        var sourceConfigDirResult = executeSQLwithResultSetSourceConfigDirValue(connectionString, SQL_IM1_GetSourceConfigValue_DIRECTORY(), "SQL_Check_DIRECTORY");
+                        SourceConfigDirValue = sourceConfigDirResult.Item1;
+                        LoggingCol(sourceConfigDirResult.Item2);
 
                         LoggingCol(checkDirSize(SourceConfigDirValue));
 
